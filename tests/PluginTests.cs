@@ -70,21 +70,13 @@ public class PluginTests : IDisposable
         Assert.DoesNotContain("patch(es) applied", output);
     }
 
-    static byte[] Open(string path)
-    {
-        using (Stream s = TetoEyesFixPlugin.OpenTeto(path))
-        using (MemoryStream ms = new MemoryStream())
-        {
-            s.CopyTo(ms);
-            return ms.ToArray();
-        }
-    }
-
     [Fact]
     public void OpenTetoFixesOnlyTheExpectedTetoRpm()
     {
         TetoEyesFixPlugin.Log = new ManualLogSource("test");
+        // CreateTeto now opens its file through OpenTeto.
         TetoEyesFixPlugin.Install(typeof(RuntimeModelFactory).Assembly, false);
+        Func<string, byte[]> Open = RuntimeModelFactory.CreateTeto;
         byte[] source = File.ReadAllBytes(Path.Combine(Plugins, "teto.rpm"));
 
         // Any other file name passes through; teto.rpm matches in any letter case.
