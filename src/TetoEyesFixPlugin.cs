@@ -163,8 +163,7 @@ namespace TetoEyesFix
                 byte[] raw = File.ReadAllBytes(path);
                 byte[] result = ApplyPatch(raw);
                 // The stream is read-only and holds no file handle.
-                MemoryStream ms = new MemoryStream(result, writable: false);
-                return ms;
+                return new MemoryStream(result, writable: false);
             }
             catch (Exception ex)
             {
